@@ -51,6 +51,8 @@ internal class Program
         // rest-frame name.
         string modelKey = "";           // file name + size, cache namespace
         int outHeight = 480;
+        // Guards prepared, modelKey and outHeight so a job reads all three from the same configure.
+        var sessionGate = new object();
         // The XCFA_CLIP_CACHE environment variable overrides the default folder under the temp
         // directory.
         string clipCache = Environment.GetEnvironmentVariable("XCFA_CLIP_CACHE")
@@ -78,7 +80,11 @@ internal class Program
             // fills.
             lock (outGate) { stdout.WriteLine(JsonSerializer.Serialize(payload)); stdout.Flush(); }
         }
-        string Key(string audioPath)
+        (Renderer.PreparedModel? model, string key, int height) Session()
+        {
+            lock (sessionGate) return (prepared, modelKey, outHeight);
+        }
+        string Key(string audioPath, string key, int height)
         {
             // cache key: audio content + model + height
             using var sha = SHA1.Create();
@@ -86,7 +92,7 @@ internal class Program
             // change in model or height gives a new key.
             var bytes = File.ReadAllBytes(audioPath);
             sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
-            var tail = Encoding.UTF8.GetBytes($"{modelKey}|{outHeight}");
+            var tail = Encoding.UTF8.GetBytes($"{key}|{height}");
             sha.TransformFinalBlock(tail, 0, tail.Length);
             return Convert.ToHexString(sha.Hash!).ToLowerInvariant();
         }
@@ -100,19 +106,19 @@ internal class Program
                 if (!queue.TryDequeue(out var job))
                 {
                     // no render waiting: use the time to warm more audio into the clip cache
-                    if (warmQueue.TryDequeue(out var wav) && prepared != null)
+                    if (warmQueue.TryDequeue(out var wav) && Session() is (Renderer.PreparedModel wp, var wk, var wh))
                     {
                         try
                         {
-                            var dst = Path.Combine(clipCache, Key(wav) + clipExt);
+                            var dst = Path.Combine(clipCache, Key(wav, wk, wh) + clipExt);
                             if (!File.Exists(dst))
                             {
                                 // Renders into a unique temp name and then moves it in, so a
                                 // failed render never leaves a partial file under the cache name.
                                 var tmp = Path.Combine(Path.GetTempPath(), $"warm-{Guid.NewGuid():N}{clipExt}");
-                                prepared.Render(wav, tmp, new RenderOptions
+                                wp.Render(wav, tmp, new RenderOptions
                                 {
-                                    RemoveBg = true, Height = outHeight, Ffmpeg = ffmpeg
+                                    RemoveBg = true, Height = wh, Ffmpeg = ffmpeg
                                 });
                                 File.Move(tmp, dst, overwrite: true);
                             }
@@ -135,9 +141,9 @@ internal class Program
                     Send(new { @event = "cancelled", id = job.id });
                     continue;
                 }
-                // Takes a local copy so the whole job uses one instance even if configure replaces
-                // prepared meanwhile.
-                var p = prepared;
+                // Takes a local copy so the whole job uses one model, key and height even if configure
+                // replaces them meanwhile.
+                var (p, mk, h) = Session();
                 if (p == null) { Send(new { @event = "rendered", id = job.id, ok = false, error = "model not warmed" }); continue; }
                 try
                 {
@@ -147,7 +153,7 @@ internal class Program
                     var audioSec = pcm.Length / 16000.0;
                     // Warm entries use clipExt, so a prewarmed clip is only a hit for outputs with
                     // that same extension.
-                    var cached = Path.Combine(clipCache, Key(job.audio) + Path.GetExtension(job.out_));
+                    var cached = Path.Combine(clipCache, Key(job.audio, mk, h) + Path.GetExtension(job.out_));
                     bool hit = File.Exists(cached);
                     if (hit)
                     {
@@ -157,7 +163,7 @@ internal class Program
                     {
                         p.Render(job.audio, job.out_, new RenderOptions
                         {
-                            RemoveBg = true, Height = outHeight, Ffmpeg = ffmpeg
+                            RemoveBg = true, Height = h, Ffmpeg = ffmpeg
                         });
                         // temp+move so a crashed copy can't leave a half-written clip
                         var tmp = cached + ".tmp";
@@ -220,15 +226,17 @@ internal class Program
                         var modelPath = root.GetProperty("modelPath").GetString()!;
                         // A present but non-integer height throws; an absent one falls back to
                         // 480.
-                        outHeight = root.TryGetProperty("height", out var hp) ? hp.GetInt32() : 480;
-                        modelKey = Path.GetFileName(modelPath) + "|" + new FileInfo(modelPath).Length;
+                        var height = root.TryGetProperty("height", out var hp) ? hp.GetInt32() : 480;
+                        var key = Path.GetFileName(modelPath) + "|" + new FileInfo(modelPath).Length;
                         var sw = Stopwatch.StartNew();
                         // Runs on the reading thread, so no further commands are read until
                         // preparation finishes.
-                        prepared = Renderer.Prepare(modelPath, "preview" + clipExt, new RenderOptions
+                        var model = Renderer.Prepare(modelPath, "preview" + clipExt, new RenderOptions
                         {
-                            RemoveBg = true, Height = outHeight, Ffmpeg = ffmpeg
+                            RemoveBg = true, Height = height, Ffmpeg = ffmpeg
                         });
+                        // Only a successful preparation replaces the session, all three at once.
+                        lock (sessionGate) { prepared = model; modelKey = key; outHeight = height; }
                         // static idle frame, no audio needed
                         var restPath = Path.Combine(clipCache, $"rest-{Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(modelKey + "|" + outHeight))).ToLowerInvariant()}.png");
                         // The rest frame is keyed by model and height and is written only if

@@ -90,6 +90,9 @@ public class BridgeTests
         Assert.InRange(rendered.GetProperty("durationS").GetDouble(), 1.45, 1.55);
         Assert.True(File.Exists(first));
 
+        // A configure that fails to prepare keeps the earlier model, height and cache key.
+        bridge.Send(new { cmd = "configure", modelPath = Path.Combine(bridge.Dir, "model.bin"), height = 0 });
+        bridge.Expect("error");
         bridge.Send(new { cmd = "render", id = "2", audio = wav, @out = Path.Combine(bridge.Dir, "second.webm") });
         Assert.True(bridge.Expect("rendered").GetProperty("cached").GetBoolean());
 
