@@ -106,19 +106,19 @@ internal class Program
                 if (!queue.TryDequeue(out var job))
                 {
                     // no render waiting: use the time to warm more audio into the clip cache
-                    if (warmQueue.TryDequeue(out var wav) && Session() is (Renderer.PreparedModel wp, var wk, var wh))
+                    if (warmQueue.TryDequeue(out var wav) && Session() is (Renderer.PreparedModel warmModel, var warmKey, var warmHeight))
                     {
                         try
                         {
-                            var dst = Path.Combine(clipCache, Key(wav, wk, wh) + clipExt);
+                            var dst = Path.Combine(clipCache, Key(wav, warmKey, warmHeight) + clipExt);
                             if (!File.Exists(dst))
                             {
                                 // Renders into a unique temp name and then moves it in, so a
                                 // failed render never leaves a partial file under the cache name.
                                 var tmp = Path.Combine(Path.GetTempPath(), $"warm-{Guid.NewGuid():N}{clipExt}");
-                                wp.Render(wav, tmp, new RenderOptions
+                                warmModel.Render(wav, tmp, new RenderOptions
                                 {
-                                    RemoveBg = true, Height = wh, Ffmpeg = ffmpeg
+                                    RemoveBg = true, Height = warmHeight, Ffmpeg = ffmpeg
                                 });
                                 File.Move(tmp, dst, overwrite: true);
                             }
@@ -143,7 +143,7 @@ internal class Program
                 }
                 // Takes a local copy so the whole job uses one model, key and height even if configure
                 // replaces them meanwhile.
-                var (p, mk, h) = Session();
+                var (p, key, height) = Session();
                 if (p == null) { Send(new { @event = "rendered", id = job.id, ok = false, error = "model not warmed" }); continue; }
                 try
                 {
@@ -153,7 +153,7 @@ internal class Program
                     var audioSec = pcm.Length / 16000.0;
                     // Warm entries use clipExt, so a prewarmed clip is only a hit for outputs with
                     // that same extension.
-                    var cached = Path.Combine(clipCache, Key(job.audio, mk, h) + Path.GetExtension(job.out_));
+                    var cached = Path.Combine(clipCache, Key(job.audio, key, height) + Path.GetExtension(job.out_));
                     bool hit = File.Exists(cached);
                     if (hit)
                     {
@@ -163,7 +163,7 @@ internal class Program
                     {
                         p.Render(job.audio, job.out_, new RenderOptions
                         {
-                            RemoveBg = true, Height = h, Ffmpeg = ffmpeg
+                            RemoveBg = true, Height = height, Ffmpeg = ffmpeg
                         });
                         // temp+move so a crashed copy can't leave a half-written clip
                         var tmp = cached + ".tmp";
